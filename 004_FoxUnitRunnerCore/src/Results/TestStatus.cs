@@ -1,0 +1,12 @@
+namespace FoxUnitRunner.Core.Results;
+
+/// <summary>
+/// Results are reported with exactly one of these four values.
+/// </summary>
+public enum TestStatus
+{
+    Passed,
+    Failed,
+    Skipped,
+    Error,
+}
