@@ -85,7 +85,7 @@ public sealed class FoxResponse
 
     public static FoxResponse Success(string command, string? message = null,
         string? project = null, string? outputFile = null,
-        string? table = null, int? count = null,
+        string? filePath = null, int? recordCount = null,
         JsonElement? data = null, JsonElement? fields = null) => new()
     {
         Status = "success",
@@ -93,8 +93,8 @@ public sealed class FoxResponse
         Message = message,
         Project = project,
         OutputFile = outputFile,
-        Table = table,
-        Count = count,
+        Table = filePath,
+        Count = recordCount,
         Data = data,
         Fields = fields
     };

@@ -129,7 +129,7 @@ public sealed class VfpEngineService : IVfpEngineService, IDisposable
         catch { }
     }
 
-    public (string Output, int BuildCount) ExecuteScript(string script)
+    public (string result, int count) ExecuteScript(string script)
     {
         EnsureNotDisposed();
         SetupVfpErrorHandler();

@@ -47,7 +47,7 @@ public sealed class JsonReporter
                 duration_ms = r.DurationMs,
                 failure = r.Failure,
                 skip_reason = r.SkipReason,
-                traits = r.Traits.Count > 0 ? r.Traits.Select(t => new { t.Name, t.Value }).ToArray() : null
+                traits = r.Traits.Count > 0 ? r.Traits.Select(t => new { Name = t.Key, t.Value }).ToArray() : null
             }).ToArray()
         };
 

@@ -1,11 +1,5 @@
 namespace FoxUnitRunner.Core.Results;
 
-/// <summary>
-/// Failed means an assertion or test code failed inside the engine; Error means the runner itself
-/// could not complete the test, such as a timeout or host exception.
-/// </summary>
-public enum TestStatus { Passed, Failed, Skipped, Error }
-
 public sealed class TestResult
 {
     public required string ClassName   { get; init; }

@@ -1,0 +1,35 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace FoxEngine.Tests.Cli;
+
+/// <summary>
+/// Runs the built foxengine program as a child process, the way a user or the Bridge runs it.
+/// </summary>
+internal static class Foxengine
+{
+    public static (int ExitCode, JsonElement Json, string Error) Run(params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "foxengine.dll"));
+        foreach (var arg in args) psi.ArgumentList.Add(arg);
+
+        using var process = Process.Start(psi)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        var text = output.Result;
+        return (process.ExitCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone(), error);
+    }
+
+    public static string TempFolder()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "foxengine-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+}
