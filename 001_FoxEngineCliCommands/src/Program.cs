@@ -1,6 +1,15 @@
 using System.CommandLine;
+using System.CommandLine.Parsing;
 using FoxEngine.Cli.Commands;
 
 var rootCommand = new RootCommand("foxengine");
 rootCommand.AddCommand(TableCommand.Build());
-return await rootCommand.InvokeAsync(args);
+rootCommand.AddCommand(EvalCommand.Build());
+
+// The elevated relaunch passes --log-file and prints that file, so the output goes there instead.
+var logFileOption = new Option<string?>("--log-file", "Write the output to this file instead of stdout");
+rootCommand.AddGlobalOption(logFileOption);
+var parseResult = rootCommand.Parse(args);
+if (parseResult.GetValueForOption(logFileOption) is { } logFile)
+    Console.SetOut(new StreamWriter(logFile) { AutoFlush = true });
+return await parseResult.InvokeAsync();

@@ -40,7 +40,7 @@ public sealed class VfpEngineService : IVfpEngineService, IDisposable
 
         try
         {
-            var progType = Type.GetTypeFromProgID(_progId)
+            var progType = Type.GetTypeFromProgID(_progId) ?? Type.GetType(_progId)
                 ?? throw new InvalidOperationException(
                     $"COM server '{_progId}' is not registered. Ensure Visual FoxPro 9.0 or VFP Advanced is installed.");
 

@@ -32,7 +32,7 @@ public sealed class VfpApplication : IVfpApplication
         // doesn't expose _vfp.ProcessID.
         var pidsBefore = GetVfpaPids();
 
-        var type = Type.GetTypeFromProgID(_progId)
+        var type = Type.GetTypeFromProgID(_progId) ?? Type.GetType(_progId)
             ?? throw new InvalidOperationException($"COM server '{_progId}' is not registered. Ensure VFP Advanced (VFPA) is installed.");
 
         _app = Activator.CreateInstance(type)

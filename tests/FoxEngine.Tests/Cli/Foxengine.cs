@@ -4,7 +4,8 @@ using System.Text.Json;
 namespace FoxEngine.Tests.Cli;
 
 /// <summary>
-/// Runs the built foxengine program as a child process, the way a user or the Bridge runs it.
+/// Runs the built foxengine program as a child process, the way a user or the Bridge runs it, on
+/// the VFP stand-in.
 /// </summary>
 internal static class Foxengine
 {
@@ -14,6 +15,11 @@ internal static class Foxengine
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
+            Environment =
+            {
+                ["FOXENGINE_VFP_PROGID"] = "VisualFoxPro.Application, VfpStandIn",
+                ["DOTNET_STARTUP_HOOKS"] = Path.Combine(AppContext.BaseDirectory, "VfpStandIn.dll"),
+            },
         };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "foxengine.dll"));
         foreach (var arg in args) psi.ArgumentList.Add(arg);
