@@ -26,13 +26,11 @@ public sealed class JUnitReporter
         {
             Indent      = true,
             IndentChars = "  ",
-            Encoding    = Encoding.UTF8,
+            Encoding    = new UTF8Encoding(false),
         };
 
-        // A StringWriter reports UTF-16, so the XML declaration says utf-16 whatever the settings
-        // request; callers that write the string to disk as UTF-8 carry that declaration along.
-        using var sw  = new StringWriter();
-        using var xml = XmlWriter.Create(sw, settings);
+        using var ms  = new MemoryStream();
+        using var xml = XmlWriter.Create(ms, settings);
 
         xml.WriteStartDocument();
         xml.WriteStartElement("testsuites");
@@ -107,6 +105,6 @@ public sealed class JUnitReporter
         xml.WriteEndDocument();
         xml.Flush();
 
-        return sw.ToString();
+        return Encoding.UTF8.GetString(ms.ToArray());
     }
 }

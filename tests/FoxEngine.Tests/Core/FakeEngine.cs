@@ -22,6 +22,7 @@ internal sealed class FakeEngine : IVfpEngineService
         Calls.Add(command);
         if (FailOn != null && command.Contains(FailOn)) _error = true;
     }
+    public void OpenProject(string projectPath) => DoCmd("<open " + projectPath + ">");
     public object Eval(string expression) => throw new NotSupportedException(expression);
     public void SetVar(string name, object value) => Vars[name] = value;
     public void Quit() { }
@@ -29,7 +30,6 @@ internal sealed class FakeEngine : IVfpEngineService
     public string? GetVfpErrorMessage() => _error ? "File does not exist." : null;
     public void SetupVfpErrorHandler() => Calls.Add("<setup>");
     public void ClearVfpErrorHandler() { Calls.Add("<clear>"); _error = false; }
-    public void OpenProject(string projectPath) => Calls.Add("<open " + projectPath + ">");
     public void CloseProject() => Calls.Add("<close>");
     public (string result, int count) ExecuteScript(string script)
     {
