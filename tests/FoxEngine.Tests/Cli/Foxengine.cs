@@ -11,6 +11,12 @@ internal static class Foxengine
 {
     public static (int ExitCode, JsonElement Json, string Error) Run(params string[] args)
     {
+        var (exitCode, output, error) = RunText(args);
+        return (exitCode, output.Length == 0 ? default : JsonDocument.Parse(output).RootElement.Clone(), error);
+    }
+
+    public static (int ExitCode, string Output, string Error) RunText(params string[] args)
+    {
         var psi = new ProcessStartInfo("dotnet")
         {
             RedirectStandardOutput = true,
@@ -28,8 +34,7 @@ internal static class Foxengine
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEnd();
         process.WaitForExit();
-        var text = output.Result;
-        return (process.ExitCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone(), error);
+        return (process.ExitCode, output.Result, error);
     }
 
     public static string TempFolder()

@@ -100,4 +100,19 @@ public class ProgramTests
         Assert.Contains("SQRT(4)", error);
         Assert.False(json.TryGetProperty("result", out _));
     }
+
+    [Fact]
+    public void RequiredOption_IsEnforcedBeforeTheHandler_AndHelpListsTheCommands()
+    {
+        var (exitCode, output, error) = Foxengine.RunText("table", "info");
+
+        Assert.NotEqual(0, exitCode);
+        Assert.Contains("Option '--path' is required.", error);
+        Assert.DoesNotContain("\"status\"", output);
+
+        (exitCode, output, _) = Foxengine.RunText("--help");
+        Assert.Equal(0, exitCode);
+        Assert.Matches(@"(?m)^\s+table\s", output);
+        Assert.Matches(@"(?m)^\s+eval\s", output);
+    }
 }
