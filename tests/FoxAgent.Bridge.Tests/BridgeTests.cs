@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Web.Script.Serialization;
 using Xunit;
 
 // Every test that connects uses the one broker pipe name, so they run one at a time.
@@ -118,6 +120,22 @@ namespace FoxAgent.Bridge.Tests
                 Assert.Contains("STORE 5 TO nQty", _vfp.Commands);
                 Assert.Equal("{\"ok\":true,\"data\":{\"result\":\"2.5\",\"type\":\"N\"}}",
                     broker.Request("{\"Type\":\"eval_expression\",\"Expression\":\"nTotal\"}"));
+                bridge.Disconnect("vfp-1");
+            }
+        }
+
+        [Fact]
+        public void Replies_WithALineBreakInTheirText_StayOneLineOfJson()
+        {
+            _vfp.Values["VARTYPE(cMemo)"] = "C";
+            _vfp.Values["cMemo"] = "first\r\nsecond";
+            using (TestBroker broker = new TestBroker("{\"Success\":true}"))
+            {
+                FoxAgentBridge bridge = Connect();
+
+                IDictionary<string, object> reply = (IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
+                    broker.Request("{\"Type\":\"eval_expression\",\"Expression\":\"cMemo\"}"));
+                Assert.Equal("first\r\nsecond", ((IDictionary<string, object>)reply["data"])["result"]);
                 bridge.Disconnect("vfp-1");
             }
         }
