@@ -127,15 +127,15 @@ namespace FoxAgent.Bridge.Tests
         [Fact]
         public void Replies_WithALineBreakInTheirText_StayOneLineOfJson()
         {
-            _vfp.Values["VARTYPE(cMemo)"] = "C";
-            _vfp.Values["cMemo"] = "first\r\nsecond";
             using (TestBroker broker = new TestBroker("{\"Success\":true}"))
             {
                 FoxAgentBridge bridge = Connect();
 
+                // The fake VFP knows no SET('Safety'), so the error carries the exception's stack trace.
                 IDictionary<string, object> reply = (IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
-                    broker.Request("{\"Type\":\"eval_expression\",\"Expression\":\"cMemo\"}"));
-                Assert.Equal("first\r\nsecond", ((IDictionary<string, object>)reply["data"])["result"]);
+                    broker.Request("{\"Type\":\"get_variables\"}"));
+                Assert.Equal(false, reply["ok"]);
+                Assert.Contains("\n", (string)reply["error"]);
                 bridge.Disconnect("vfp-1");
             }
         }
