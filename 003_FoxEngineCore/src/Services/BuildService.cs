@@ -30,12 +30,16 @@ public class BuildService
             throw new InvalidOperationException(
                 $"VFP error opening project: {_vfp.GetVfpErrorMessage()}");
 
-        _vfp.DoCmd($"_VFP.ActiveProject.Build('{outputPath}', {buildTarget}, .T., .T.)");
+        // A file left by an earlier build must be written anew to count.
+        var writtenBefore = File.GetLastWriteTimeUtc(outputPath);
+        // The path reaches VFP through a variable, so quotes in it cannot alter the command.
+        _vfp.SetVar("__foxOutput", outputPath);
+        _vfp.DoCmd($"_VFP.ActiveProject.Build(__foxOutput, {buildTarget}, .T., .T.)");
         _vfp.CloseProject();
         _vfp.ClearVfpErrorHandler();
 
-        // Verify output file was created
-        if (!File.Exists(outputPath))
+        // Verify output file was written
+        if (!File.Exists(outputPath) || File.GetLastWriteTimeUtc(outputPath) == writtenBefore)
         {
             string? errContent = GetErrFiles(projectPath);
             string errInfo = string.IsNullOrEmpty(errContent)

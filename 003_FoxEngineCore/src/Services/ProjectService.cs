@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using FoxEngine.Core.VfpEngine;
 
 namespace FoxEngine.Core.Services;
@@ -22,8 +23,9 @@ public class ProjectService
     public void Create(string path, string name)
     {
         _vfp.SetupVfpErrorHandler();
-        var pjx = Path.Combine(path, name + ".pjx");
-        _vfp.DoCmd($"CREATE PROJECT '{pjx}' NOWAIT");
+        // Paths and names reach VFP through variables, so quotes in them cannot alter the command.
+        _vfp.SetVar("__foxProject", Path.Combine(path, name + ".pjx"));
+        _vfp.DoCmd("CREATE PROJECT (__foxProject) NOWAIT");
 
         if (_vfp.GetVfpErrorState())
             throw new InvalidOperationException(
@@ -32,10 +34,17 @@ public class ProjectService
         var readme = Path.Combine(path, "README.md");
         File.WriteAllText(readme, $"# {name}\n\nCreated by FoxEngine.\n");
 
-        _vfp.DoCmd($"_VFP.ActiveProject.Files.Add('{readme}')");
+        _vfp.SetVar("__foxFile", readme);
+        _vfp.DoCmd("_VFP.ActiveProject.Files.Add(__foxFile)");
 
-        if (!_vfp.GetVfpErrorState())
-            _vfp.DoCmd("_VFP.ActiveProject.Close()");
+        if (_vfp.GetVfpErrorState())
+        {
+            _vfp.CloseProject();
+            throw new InvalidOperationException(
+                $"VFP error adding README.md: {_vfp.GetVfpErrorMessage()}");
+        }
+
+        _vfp.DoCmd("_VFP.ActiveProject.Close()");
 
         _vfp.ClearVfpErrorHandler();
     }
@@ -55,8 +64,9 @@ public class ProjectService
             throw new InvalidOperationException(
                 $"VFP error opening project: {_vfp.GetVfpErrorMessage()}");
 
-        _vfp.DoCmd($"COMPILE '{filePath}'");
-        _vfp.DoCmd($"_VFP.ActiveProject.Files.Add('{filePath}')");
+        _vfp.SetVar("__foxFile", filePath);
+        _vfp.DoCmd("COMPILE (__foxFile)");
+        _vfp.DoCmd("_VFP.ActiveProject.Files.Add(__foxFile)");
 
         if (_vfp.GetVfpErrorState())
         {
@@ -79,12 +89,13 @@ public class ProjectService
         if (ext is not ".prg" and not ".h")
             return;
 
-        var text = File.ReadAllText(filePath);
+        // Latin1 maps each byte to one char and back, so the file's own codepage is kept as it is.
+        var text = Encoding.Latin1.GetString(File.ReadAllBytes(filePath));
         if (text.Contains('\r'))
             return; // already CRLF or mixed; respect user's intent
 
         text = text.Replace("\n", "\r\n");
-        File.WriteAllText(filePath, text);
+        File.WriteAllBytes(filePath, Encoding.Latin1.GetBytes(text));
     }
 
     /// <summary>
@@ -100,7 +111,8 @@ public class ProjectService
             throw new InvalidOperationException(
                 $"VFP error opening project: {_vfp.GetVfpErrorMessage()}");
 
-        _vfp.DoCmd($"_VFP.ActiveProject.Files.Item('{fileName}').Remove()");
+        _vfp.SetVar("__foxFile", fileName);
+        _vfp.DoCmd("_VFP.ActiveProject.Files.Item(__foxFile).Remove()");
 
         if (_vfp.GetVfpErrorState())
         {
@@ -126,7 +138,8 @@ public class ProjectService
             throw new InvalidOperationException(
                 $"VFP error opening project: {_vfp.GetVfpErrorMessage()}");
 
-        _vfp.DoCmd($"_VFP.ActiveProject.SetMain('{filePath}')");
+        _vfp.SetVar("__foxFile", filePath);
+        _vfp.DoCmd("_VFP.ActiveProject.SetMain(__foxFile)");
 
         if (_vfp.GetVfpErrorState())
         {
@@ -154,7 +167,8 @@ public class ProjectService
                 $"VFP error opening project: {_vfp.GetVfpErrorMessage()}");
 
         var value = exclude ? ".T." : ".F.";
-        _vfp.DoCmd($"_VFP.ActiveProject.Files.Item('{fileName}').Exclude = {value}");
+        _vfp.SetVar("__foxFile", fileName);
+        _vfp.DoCmd($"_VFP.ActiveProject.Files.Item(__foxFile).Exclude = {value}");
 
         if (_vfp.GetVfpErrorState())
         {

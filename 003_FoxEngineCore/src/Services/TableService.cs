@@ -24,12 +24,12 @@ public class TableService
     {
         ValidateTableExists(tablePath);
 
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
 
         string script = """
-            IF !USED('__dbf')
-                USE (__table__) ALIAS __dbf SHARED IN 0
-            ENDIF
+            USE IN SELECT('__dbf')
+            USE (__table__) ALIAS __dbf SHARED IN 0
+            SELECT __dbf
             LOCAL ARRAY laFields[1,18]
             LOCAL nFields, i, nRecs, cJson
             nFields = AFIELDS(laFields, '__dbf')
@@ -60,16 +60,15 @@ public class TableService
     {
         ValidateTableExists(tablePath);
 
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
         _vfp.SetVar("__where__", where ?? "");
         _vfp.SetVar("__fields__", fields ?? "");
         _vfp.SetVar("__order__", order ?? "");
         _vfp.SetVar("__limit__", limit ?? 0);
 
         string script = """
-            IF !USED('__dbf')
-                USE (__table__) ALIAS __dbf SHARED IN 0
-            ENDIF
+            USE IN SELECT('__dbf')
+            USE (__table__) ALIAS __dbf SHARED IN 0
 
             LOCAL cFields, cWhere, cOrder, cSql
             cFields = IIF(EMPTY(__fields__), '*', __fields__)
@@ -97,6 +96,7 @@ public class TableService
                         xVal = ALLTRIM(&cFieldName)
                         xVal = STRTRAN(xVal, '\', '\\')
                         xVal = STRTRAN(xVal, '"', '\"')
+                        xVal = STRTRAN(STRTRAN(STRTRAN(xVal, CHR(13), '\r'), CHR(10), '\n'), CHR(9), '\t')
                         cJson = cJson + '"' + xVal + '"'
                     CASE cType $ 'NIFYB'
                         cJson = cJson + ALLTRIM(TRANSFORM(&cFieldName))
@@ -135,13 +135,12 @@ public class TableService
     {
         ValidateTableExists(tablePath);
 
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
         _vfp.SetVar("__where__", where ?? "");
 
         string script = """
-            IF !USED('__dbf')
-                USE (__table__) ALIAS __dbf SHARED IN 0
-            ENDIF
+            USE IN SELECT('__dbf')
+            USE (__table__) ALIAS __dbf SHARED IN 0
             LOCAL cWhere
             cWhere = IIF(EMPTY(__where__), '', ' WHERE ' + __where__)
             LOCAL cSql
@@ -169,7 +168,7 @@ public class TableService
     {
         ValidateTableExists(tablePath);
 
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
 
         var fieldNames = new List<string>();
         var macroFields = new HashSet<string>();
@@ -193,9 +192,9 @@ public class TableService
         }));
 
         string script = $"""
-            IF !USED('__dbf')
-                USE (__table__) ALIAS __dbf SHARED IN 0
-            ENDIF
+            USE IN SELECT('__dbf')
+            USE (__table__) ALIAS __dbf SHARED IN 0
+            SELECT __dbf
             APPEND BLANK
             REPLACE {setClause}
             USE IN __dbf
@@ -214,7 +213,9 @@ public class TableService
     {
         ValidateTableExists(tablePath);
 
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
+        // The filter reaches VFP as a value and is evaluated as an expression; no filter updates every record.
+        _vfp.SetVar("__where__", where ?? ".T.");
 
         var fieldNames = new List<string>();
         var macroFields = new HashSet<string>();
@@ -238,10 +239,10 @@ public class TableService
         }));
 
         string script = $"""
-            IF !USED('__dbf')
-                USE (__table__) ALIAS __dbf SHARED IN 0
-            ENDIF
-            REPLACE {setClause} FOR ({where})
+            USE IN SELECT('__dbf')
+            USE (__table__) ALIAS __dbf SHARED IN 0
+            SELECT __dbf
+            REPLACE {setClause} FOR EVALUATE(__where__)
             USE IN __dbf
             STORE TRANSFORM(_TALLY) TO gcFoxResult
             STORE _TALLY TO gnFoxCount
@@ -258,13 +259,14 @@ public class TableService
     {
         ValidateTableExists(tablePath);
 
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
+        _vfp.SetVar("__where__", where);
 
-        string script = $"""
-            IF !USED('__dbf')
-                USE (__table__) ALIAS __dbf SHARED IN 0
-            ENDIF
-            DELETE FOR ({where})
+        string script = """
+            USE IN SELECT('__dbf')
+            USE (__table__) ALIAS __dbf SHARED IN 0
+            SELECT __dbf
+            DELETE FOR EVALUATE(__where__)
             USE IN __dbf
             STORE TRANSFORM(_TALLY) TO gcFoxResult
             STORE _TALLY TO gnFoxCount
@@ -281,9 +283,10 @@ public class TableService
     public void Pack(string tablePath)
     {
         ValidateTableExists(tablePath);
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
         string script = """
             USE (__table__) ALIAS __dbf EXCLUSIVE IN 0
+            SELECT __dbf
             PACK
             USE IN __dbf
             STORE 'ok' TO gcFoxResult
@@ -299,9 +302,10 @@ public class TableService
     public void Zap(string tablePath)
     {
         ValidateTableExists(tablePath);
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
         string script = """
             USE (__table__) ALIAS __dbf EXCLUSIVE IN 0
+            SELECT __dbf
             ZAP
             USE IN __dbf
             STORE 'ok' TO gcFoxResult
@@ -330,7 +334,7 @@ public class TableService
         var fieldDefs = string.Join(", ", fields.Select(f =>
             EscapeFieldName(f.Name) + " " + f.BuildVfpType()));
 
-        _vfp.SetVar("__table__", EscapeVfp(tablePath));
+        _vfp.SetVar("__table__", tablePath);
 
         string script = $$"""
             CREATE TABLE (__table__) FREE ({{fieldDefs}})
@@ -343,7 +347,7 @@ public class TableService
 
     /// <summary>
     /// Drops (deletes) an existing .DBF table file along with its associated files
-    /// (.CDX, .FPT).
+    /// (.CDX, .FPT, .BAK, .TBK).
     /// </summary>
     public void Drop(string tablePath)
     {
@@ -360,19 +364,17 @@ public class TableService
             throw new FileNotFoundException($"Table not found: {tablePath}");
     }
 
-    private static string EscapeVfp(string value)
-    {
-        return value.Replace("'", "''");
-    }
-
     /// <summary>
-    /// Replace spaces, hyphens and dots in field names with underscores.
+    /// Replace spaces, hyphens and dots in field names with underscores. A name that still holds
+    /// anything but letters, digits and underscores is refused, as it would become script text.
     /// </summary>
     private static string SanitizeFieldName(string name)
     {
         var sanitized = name;
         foreach (var c in new[] { ' ', '-', '.' })
             sanitized = sanitized.Replace(c.ToString(), "_");
+        if (!sanitized.All(c => char.IsLetterOrDigit(c) || c == '_'))
+            throw new ArgumentException($"Invalid field name: {name}");
         return sanitized;
     }
 
@@ -437,9 +439,6 @@ public class TableService
         File.Delete(dbfPath);
         TryDelete(Path.ChangeExtension(dbfPath, ".cdx"));
         TryDelete(Path.ChangeExtension(dbfPath, ".fpt"));
-        TryDelete(Path.ChangeExtension(dbfPath, ".dbc"));
-        TryDelete(Path.ChangeExtension(dbfPath, ".dct"));
-        TryDelete(Path.ChangeExtension(dbfPath, ".dcx"));
         TryDelete(Path.ChangeExtension(dbfPath, ".bak"));
         TryDelete(Path.ChangeExtension(dbfPath, ".tbk"));
     }

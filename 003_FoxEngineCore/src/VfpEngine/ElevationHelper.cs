@@ -24,6 +24,9 @@ internal static class ElevationHelper
         // The file exists, though empty, before launch, so an existing file does not mean the
         // child wrote output.
         var captureFile = Path.GetTempFileName();
+        // Environment.Exit skips finally blocks, so the exit waits until the finally has deleted the
+        // capture file. It stays null where an exception propagates instead.
+        int? exitCode = null;
         try
         {
             var exePath = Environment.ProcessPath
@@ -60,15 +63,14 @@ internal static class ElevationHelper
                 Console.Error.WriteLine($"Elevation cancelled or failed: {ex.Message}");
                 Console.WriteLine("{\"status\":\"error\",\"command\":\"foxengine\",\"message\":" +
                     "\"Elevation required. Approve the UAC prompt or run as administrator.\"}");
-                Environment.Exit(2);
-                // Never reached, but lets the compiler treat proc as assigned afterwards.
+                exitCode = 2;
                 return;
             }
 
             // Start returns null when no new process was started.
             if (proc == null)
             {
-                Environment.Exit(2);
+                exitCode = 2;
                 return;
             }
 
@@ -83,12 +85,13 @@ internal static class ElevationHelper
                 }
             }
 
-            Environment.Exit(proc.ExitCode);
+            exitCode = proc.ExitCode;
         }
         finally
         {
             try { if (File.Exists(captureFile)) File.Delete(captureFile); }
             catch { /* ignore cleanup errors */ }
+            if (exitCode is int code) Environment.Exit(code);
         }
     }
 }

@@ -82,8 +82,8 @@ public sealed class VfpEngineService : IVfpEngineService, IDisposable
         _app!.DoCmd("PUBLIC gcVfpError, glError");
         _app.DoCmd("STORE .F. TO glError");
         _app.DoCmd("STORE '' TO gcVfpError");
-        _app.DoCmd("ON ERROR glError = .T.");
-        _app.DoCmd("ON ERROR gcVfpError = MESSAGE()");
+        // ON ERROR holds one command, so a single handler script records both the flag and the message.
+        _app.DoCmd("ON ERROR =EXECSCRIPT('glError = .T.' + CHR(13) + 'gcVfpError = MESSAGE()')");
     }
 
     public bool GetVfpErrorState()

@@ -20,12 +20,13 @@ public class BuildServiceTests
     [Fact]
     public void Build_CallsTheProjectBuildWithTheTargetNumber()
     {
-        var output = Path.Combine(_folder, "demo.app");
-        File.WriteAllText(output, "");
+        var output = Path.Combine(_folder, "o'neil.app");
+        _engine.OnCommand = command => { if (command.Contains(".Build(")) File.WriteAllText(output, "built"); };
 
         _service.Build(_project, output, BuildTarget.App);
 
-        Assert.Equal(["<setup>", $"<open {_project}>", $"_VFP.ActiveProject.Build('{output}', 2, .T., .T.)", "<close>", "<clear>"], _engine.Calls);
+        Assert.Equal(["<setup>", $"<open {_project}>", "_VFP.ActiveProject.Build(__foxOutput, 2, .T., .T.)", "<close>", "<clear>"], _engine.Calls);
+        Assert.Equal(output, _engine.Vars["__foxOutput"]);
     }
 
     [Fact]
@@ -39,6 +40,9 @@ public class BuildServiceTests
         File.WriteAllText(Path.Combine(_folder, "main.ERR"), "Syntax error.\n");
         ex = Assert.Throws<InvalidOperationException>(() => _service.Build(_project, output, BuildTarget.Exe));
         Assert.Equal("Build failed: output file not created. .ERR content:\nSyntax error.", ex.Message);
+
+        File.WriteAllText(output, "an earlier build");
+        Assert.Throws<InvalidOperationException>(() => _service.Build(_project, output, BuildTarget.Exe));
     }
 
     [Fact]

@@ -14,12 +14,15 @@ internal sealed class FakeEngine : IVfpEngineService
 
     /// <summary>A command containing this text puts the engine in the error state.</summary>
     public string? FailOn { get; set; }
+    /// <summary>Runs on each command, as VFP's own work would.</summary>
+    public Action<string> OnCommand { get; set; } = _ => { };
     private bool _error;
 
     public string ProgId => "fake";
     public void DoCmd(string command)
     {
         Calls.Add(command);
+        OnCommand(command);
         if (FailOn != null && command.Contains(FailOn)) _error = true;
     }
     public void OpenProject(string projectPath) => DoCmd("<open " + projectPath + ">");

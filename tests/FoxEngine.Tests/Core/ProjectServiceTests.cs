@@ -23,8 +23,9 @@ public class ProjectServiceTests
 
         var readme = Path.Combine(_folder, "README.md");
         Assert.Equal("# demo\n\nCreated by FoxEngine.\n", File.ReadAllText(readme));
-        Assert.Equal(["<setup>", $"CREATE PROJECT '{_project}' NOWAIT", $"_VFP.ActiveProject.Files.Add('{readme}')",
+        Assert.Equal(["<setup>", "CREATE PROJECT (__foxProject) NOWAIT", "_VFP.ActiveProject.Files.Add(__foxFile)",
             "_VFP.ActiveProject.Close()", "<clear>"], _engine.Calls);
+        Assert.Equal((_project, readme), (_engine.Vars["__foxProject"], _engine.Vars["__foxFile"]));
 
         _engine.FailOn = "CREATE PROJECT";
         var ex = Assert.Throws<InvalidOperationException>(() => _service.Create(_folder, "demo"));
@@ -43,14 +44,18 @@ public class ProjectServiceTests
 
         foreach (var name in files.Keys)
             _service.AddFile(_project, Path.Combine(_folder, name));
+        var accented = Path.Combine(_folder, "o'neil.prg");
+        File.WriteAllBytes(accented, [(byte)'?', 0xE9, (byte)'\n']);
+        _service.AddFile(_project, accented);
 
         Assert.Equal("a\r\nb\r\n", File.ReadAllText(Path.Combine(_folder, "main.prg")));
         Assert.Equal("#define X 1\r\n", File.ReadAllText(Path.Combine(_folder, "defs.h")));
         Assert.Equal("a\nb\n", File.ReadAllText(Path.Combine(_folder, "notes.txt")));
         Assert.Equal("a\r\nb\n", File.ReadAllText(Path.Combine(_folder, "mixed.prg")));
-        var main = Path.Combine(_folder, "main.prg");
-        Assert.Equal(["<setup>", $"<open {_project}>", $"COMPILE '{main}'", $"_VFP.ActiveProject.Files.Add('{main}')", "<close>", "<clear>"],
+        Assert.Equal([(byte)'?', 0xE9, (byte)'\r', (byte)'\n'], File.ReadAllBytes(accented));
+        Assert.Equal(["<setup>", $"<open {_project}>", "COMPILE (__foxFile)", "_VFP.ActiveProject.Files.Add(__foxFile)", "<close>", "<clear>"],
             _engine.Calls.Take(6));
+        Assert.Equal(accented, _engine.Vars["__foxFile"]);
     }
 
     [Fact]
@@ -61,9 +66,10 @@ public class ProjectServiceTests
         _service.ExcludeFile(_project, "main.prg", false);
         _service.RemoveFile(_project, "main.prg");
 
-        Assert.Equal(["_VFP.ActiveProject.SetMain('main.prg')", "_VFP.ActiveProject.Files.Item('main.prg').Exclude = .T.",
-            "_VFP.ActiveProject.Files.Item('main.prg').Exclude = .F.", "_VFP.ActiveProject.Files.Item('main.prg').Remove()"],
+        Assert.Equal(["_VFP.ActiveProject.SetMain(__foxFile)", "_VFP.ActiveProject.Files.Item(__foxFile).Exclude = .T.",
+            "_VFP.ActiveProject.Files.Item(__foxFile).Exclude = .F.", "_VFP.ActiveProject.Files.Item(__foxFile).Remove()"],
             _engine.Calls.Where(c => c.StartsWith("_VFP")));
+        Assert.Equal("main.prg", _engine.Vars["__foxFile"]);
         Assert.Equal(4, _engine.Calls.Count(c => c == "<close>"));
     }
 

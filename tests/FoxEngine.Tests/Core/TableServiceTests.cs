@@ -29,7 +29,7 @@ public class TableServiceTests
 
         var (count, fields) = _service.Info(_table);
 
-        Assert.Equal(_table.Replace("'", "''"), _engine.Vars["__table__"]);
+        Assert.Equal(_table, _engine.Vars["__table__"]);
         Assert.Contains("AFIELDS(laFields, '__dbf')", Assert.Single(_engine.Scripts));
         Assert.Equal(12, count);
         Assert.Equal("ID", fields[0].GetProperty("name").GetString());
@@ -70,8 +70,8 @@ public class TableServiceTests
     {
         _service.Insert(_table, Values("""{"name":"John","born":"1990-05-01","active":true,"note":null,"unit price":3}"""));
 
-        var script = Assert.Single(_engine.Scripts);
-        Assert.Contains("APPEND BLANK", script);
+        var script = Assert.Single(_engine.Scripts).ReplaceLineEndings("\n");
+        Assert.Contains("USE IN SELECT('__dbf')\nUSE (__table__) ALIAS __dbf SHARED IN 0\nSELECT __dbf\nAPPEND BLANK", script);
         Assert.Contains("REPLACE name WITH IIF(__fn_name, .NULL., __fv_name), born WITH IIF(__fn_born, .NULL., &__fv_born), "
             + "active WITH IIF(__fn_active, .NULL., &__fv_active), note WITH IIF(__fn_note, .NULL., __fv_note), "
             + "unit_price WITH IIF(__fn_unit_price, .NULL., __fv_unit_price)", script);
@@ -88,11 +88,27 @@ public class TableServiceTests
         _engine.ScriptResult = ("4", 4);
 
         Assert.Equal(4, _service.Update(_table, "id=1", Values("""{"status":"closed"}""")));
-        Assert.Contains("REPLACE status WITH IIF(__fn_status, .NULL., __fv_status) FOR (id=1)", _engine.Scripts[0]);
+        Assert.Contains("REPLACE status WITH IIF(__fn_status, .NULL., __fv_status) FOR EVALUATE(__where__)", _engine.Scripts[0]);
+        Assert.Equal("id=1", _engine.Vars["__where__"]);
 
         _engine.ScriptResult = ("3", 3);
         Assert.Equal(3, _service.Delete(_table, "status='old'"));
-        Assert.Contains("DELETE FOR (status='old')", _engine.Scripts[1]);
+        Assert.Contains("DELETE FOR EVALUATE(__where__)", _engine.Scripts[1]);
+        Assert.Equal("status='old'", _engine.Vars["__where__"]);
+        Assert.DoesNotContain(_engine.Scripts, s => s.Contains("id=1") || s.Contains("status='old'"));
+
+        _service.Update(_table, null, Values("""{"status":"open"}"""));
+        Assert.Equal(".T.", _engine.Vars["__where__"]);
+    }
+
+    [Fact]
+    public void FieldNames_ThatAreNoVfpName_AreRefusedBeforeTheEngine()
+    {
+        var ex = Assert.Throws<ArgumentException>(() => _service.Insert(_table, Values("""{"price(usd)":1}""")));
+        Assert.Equal("Invalid field name: price(usd)", ex.Message);
+        Assert.Throws<ArgumentException>(() => _service.Update(_table, "id=1", Values("""{"o'name":"x"}""")));
+        Assert.Throws<ArgumentException>(() => _service.Create(Path.Combine(_folder, "t.dbf"), [new FieldDefinition { Name = "qty, x" }]));
+        Assert.Empty(_engine.Scripts);
     }
 
     [Fact]
@@ -102,8 +118,8 @@ public class TableServiceTests
         _service.Zap(_table);
 
         Assert.All(_engine.Scripts, s => Assert.Contains("USE (__table__) ALIAS __dbf EXCLUSIVE IN 0", s));
-        Assert.Contains("\nPACK\n", _engine.Scripts[0].ReplaceLineEndings("\n"));
-        Assert.Contains("\nZAP\n", _engine.Scripts[1].ReplaceLineEndings("\n"));
+        Assert.Contains("\nSELECT __dbf\nPACK\n", _engine.Scripts[0].ReplaceLineEndings("\n"));
+        Assert.Contains("\nSELECT __dbf\nZAP\n", _engine.Scripts[1].ReplaceLineEndings("\n"));
     }
 
     [Fact]
@@ -140,13 +156,14 @@ public class TableServiceTests
     [Fact]
     public void Drop_RemovesTheTableAndTheFilesBesideIt_OnlyThose()
     {
-        foreach (var ext in new[] { ".cdx", ".fpt", ".bak", ".tbk", ".txt" })
+        foreach (var ext in new[] { ".cdx", ".fpt", ".bak", ".tbk", ".txt", ".dbc", ".dct", ".dcx" })
             File.WriteAllText(Path.ChangeExtension(_table, ext), "");
         File.WriteAllText(Path.Combine(_folder, "other.dbf"), "");
 
         _service.Drop(_table);
 
-        Assert.Equal(["o'brien.txt", "other.dbf"], Directory.GetFiles(_folder).Select(Path.GetFileName).Order());
+        Assert.Equal(["o'brien.dbc", "o'brien.dct", "o'brien.dcx", "o'brien.txt", "other.dbf"],
+            Directory.GetFiles(_folder).Select(Path.GetFileName).Order());
         var ex = Assert.Throws<FileNotFoundException>(() => _service.Drop(_table));
         Assert.Equal($"Table not found: {_table}", ex.Message);
     }
