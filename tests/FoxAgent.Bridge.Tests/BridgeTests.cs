@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -95,7 +96,9 @@ namespace FoxAgent.Bridge.Tests
 
                 Assert.Equal("{\"ok\":true,\"data\":{\"success\":true,\"message\":\"Hello, Ann! Hello, Ann! \",\"data\":null,\"error\":\"\"}}",
                     broker.Request("{\"Type\":\"execute_tool\",\"ToolName\":\"hello\",\"Params\":{\"name\":\"Ann\",\"times\":2}}"));
-                Assert.Contains("SET PROCEDURE TO HelloTool.prg ADDITIVE", _vfp.Commands);
+                string prg = Path.Combine(ToolsFolder, "HelloTool.prg");
+                Assert.Contains("COMPILE '" + prg + "'", _vfp.Commands);
+                Assert.Contains("SET PROCEDURE TO '" + prg + "' ADDITIVE", _vfp.Commands);
                 Assert.Contains("= ADDPROPERTY(__fag_params, 'name', 'Ann')", _vfp.Commands);
                 Assert.Contains("= ADDPROPERTY(__fag_params, 'times', 2)", _vfp.Commands);
                 Assert.Contains("__fag_toolobj = CREATEOBJECT('HelloTool')", _vfp.Commands);
@@ -108,8 +111,8 @@ namespace FoxAgent.Bridge.Tests
         [Fact]
         public void SetVariable_StoresTheValue_AndEvalExpression_FormatsItByType()
         {
-            _vfp.Values["VARTYPE(nTotal)"] = "N";
-            _vfp.Values["nTotal"] = 2.5;
+            _vfp.Values["VARTYPE(__fag_eval)"] = "N";
+            _vfp.Values["__fag_eval"] = 2.5;
             using (TestBroker broker = new TestBroker("{\"Success\":true}"))
             {
                 FoxAgentBridge bridge = Connect();
@@ -118,6 +121,8 @@ namespace FoxAgent.Bridge.Tests
                 broker.Request("{\"Type\":\"set_variable\",\"VarName\":\"nQty\",\"Value\":\"5\",\"ValueType\":\"number\"}");
                 Assert.Contains("STORE 'O''Hara' TO cName", _vfp.Commands);
                 Assert.Contains("STORE 5 TO nQty", _vfp.Commands);
+                broker.Request("{\"Type\":\"set_variable\",\"VarName\":\"cNote\",\"Value\":\"Zoë said \\\"hi\\\"\"}");
+                Assert.Contains("STORE 'Zoë said \"hi\"' TO cNote", _vfp.Commands);
                 Assert.Equal("{\"ok\":true,\"data\":{\"result\":\"2.5\",\"type\":\"N\"}}",
                     broker.Request("{\"Type\":\"eval_expression\",\"Expression\":\"nTotal\"}"));
                 bridge.Disconnect("vfp-1");
@@ -136,6 +141,36 @@ namespace FoxAgent.Bridge.Tests
                     broker.Request("{\"Type\":\"get_variables\"}"));
                 Assert.Equal(false, reply["ok"]);
                 Assert.Contains("\n", (string)reply["error"]);
+                bridge.Disconnect("vfp-1");
+            }
+        }
+
+        [Fact]
+        public void GetCursorData_PutsBackTheApplicationsFilterAndRecord_AlsoWhenAReadFails()
+        {
+            _vfp.Values["USED('orders')"] = true;
+            _vfp.Values["RECNO('orders')"] = 3;
+            _vfp.Values["FILTER('orders')"] = "status='open'";
+            _vfp.Values["AFIELDS(__fag_flds, 'orders')"] = 1;
+            _vfp.Values["__fag_flds[1,1]"] = "QTY";
+            _vfp.Values["__fag_flds[1,2]"] = "N";
+            _vfp.Values["orders.QTY"] = 5;
+            _vfp.Values["EOF('orders')"] = false;
+            string[] restore = { "SET FILTER TO status='open' IN orders", "GO 3 IN orders" };
+            using (TestBroker broker = new TestBroker("{\"Success\":true}"))
+            {
+                FoxAgentBridge bridge = Connect();
+                string request = "{\"Type\":\"get_cursor_data\",\"Alias\":\"orders\",\"Filter\":\"qty > 1\",\"MaxRows\":2}";
+
+                Assert.Equal("{\"ok\":true,\"data\":{\"alias\":\"orders\",\"rows\":[{\"QTY\":5},{\"QTY\":5}],\"count\":2}}",
+                    broker.Request(request));
+                Assert.Equal(new[] { "SET FILTER TO qty > 1 IN orders", "GO TOP IN orders", "SKIP IN orders", "SKIP IN orders" }
+                    .Concat(restore), _vfp.Commands);
+
+                _vfp.Commands.Clear();
+                _vfp.Values.Remove("EOF('orders')");
+                Assert.StartsWith("{\"ok\":false,\"error\":\"get_cursor_data error:", broker.Request(request));
+                Assert.Equal(restore, _vfp.Commands.Skip(2));
                 bridge.Disconnect("vfp-1");
             }
         }
@@ -163,8 +198,10 @@ namespace FoxAgent.Bridge.Tests
             string folder = Path.Combine(Path.GetTempPath(), "bridge-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string script = Path.Combine(folder, "foxengine");
+            // Its message is larger than a pipe's buffer.
             File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > \"$0.args\"\n"
-                + "echo '{\"status\":\"success\",\"command\":\"table list\",\"data\":[\"a.dbf\",\"b.dbf\"]}'\n");
+                + "printf '{\"status\":\"success\",\"command\":\"table list\",\"message\":\"%s\",\"data\":[\"a.dbf\",\"b.dbf\"]}\\n' "
+                + "\"$(head -c 200000 /dev/zero | tr '\\0' x)\"\n");
             System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
             Environment.SetEnvironmentVariable("FOXAGENT_FOXENGINE_PATH", script);
             try
