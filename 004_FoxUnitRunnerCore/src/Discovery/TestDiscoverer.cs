@@ -12,12 +12,15 @@ public sealed class TestDiscoverer
     // VFP discovery script, run via EXECSCRIPT. Emits one line per TEST method
     // found in the PRG file. Output format: CLASS|METHOD|HELPTEXT
     private const string DiscoveryScript = """
+        LOCAL lcOnError
+        lcOnError = ON("ERROR")   && the session's own handler, put back before each RETURN
         ON ERROR * suppress dialogs on any parse error
         LOCAL lcContent, laLines[1], lnLines, i
         LOCAL lcLine, lcUpper, lcClass, lcName, lcHelp
         LOCAL lcOutput, lnHelpPos, lcAfter, lnParen
 
         IF !FILE(__discoverPrg)
+            ON ERROR &lcOnError
             RETURN "ERROR:File not found: " + __discoverPrg
         ENDIF
 
@@ -88,6 +91,7 @@ public sealed class TestDiscoverer
             lcOutput = lcOutput + lcClass + "|" + lcName + "|" + lcHelp + CHR(10)
         ENDFOR
 
+        ON ERROR &lcOnError
         RETURN lcOutput
         """;
 

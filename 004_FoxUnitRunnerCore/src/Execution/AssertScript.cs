@@ -127,7 +127,7 @@ internal static class AssertScript
 
             PROCEDURE EqualsArrays(arr1, arr2, cMsg)
                 LOCAL i
-                IF VARTYPE(arr1) != "A" OR VARTYPE(arr2) != "A"
+                IF TYPE("arr1", 1) != "A" OR TYPE("arr2", 1) != "A"
                     THIS.lPassed      = .F.
                     THIS.cFailMessage = "Both arguments must be arrays"
                     IF !EMPTY(cMsg)

@@ -236,7 +236,7 @@ public sealed class TestRunner
         "\n" +
         "    PROCEDURE EqualsArrays(arr1, arr2, cMsg)\n" +
         "        LOCAL i\n" +
-        "        IF VARTYPE(arr1) != \"A\" OR VARTYPE(arr2) != \"A\"\n" +
+        "        IF TYPE(\"arr1\", 1) != \"A\" OR TYPE(\"arr2\", 1) != \"A\"\n" +
         "            THIS.lPassed      = .F.\n" +
         "            THIS.cFailMessage = \"Both arguments must be arrays\"\n" +
         "            IF !EMPTY(cMsg)\n" +

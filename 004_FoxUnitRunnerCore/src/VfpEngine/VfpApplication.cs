@@ -81,7 +81,7 @@ public sealed class VfpApplication : IVfpApplication
     private static HashSet<int> GetVfpaPids()
     {
         return Process.GetProcessesByName("VFPA")
-            .Select(p => p.Id)
+            .Select(p => { using (p) return p.Id; })
             .ToHashSet();
     }
 
@@ -154,7 +154,7 @@ public sealed class VfpApplication : IVfpApplication
             {
                 // Waits at most 1.5 seconds; a missing process makes GetProcessById throw, which
                 // counts as already exited.
-                try { Process.GetProcessById(_pid).WaitForExit(1500); }
+                try { using var proc = Process.GetProcessById(_pid); proc.WaitForExit(1500); }
                 catch { /* already exited */ }
             }
 
@@ -200,7 +200,7 @@ public sealed class VfpApplication : IVfpApplication
         {
             try
             {
-                var proc = Process.GetProcessById(_pid);
+                using var proc = Process.GetProcessById(_pid);
                 if (!proc.HasExited)
                 {
                     proc.Kill(entireProcessTree: true);
@@ -220,9 +220,12 @@ public sealed class VfpApplication : IVfpApplication
         {
             foreach (var proc in Process.GetProcessesByName("VFPA"))
             {
-                if (!proc.HasExited)
+                using (proc)
                 {
-                    proc.Kill(entireProcessTree: true);
+                    if (!proc.HasExited)
+                    {
+                        proc.Kill(entireProcessTree: true);
+                    }
                 }
             }
         }
