@@ -95,9 +95,8 @@ public static class TableCommand
                 using var engine = new VfpEngineService();
                 var svc = new TableService(engine);
                 var (dataJson, count) = svc.Query(path, where, fields, limit, order);
-                var data = dataJson;
                 // Parse JSON string into JsonElement
-                var element = ParseJsonElement(data, "[]");
+                var element = ParseJsonElement(dataJson, "[]");
                 Console.WriteLine(FoxResponse.Success("table query",
                     $"{count} records found", filePath: path, recordCount: count, data: element).ToJson());
             }

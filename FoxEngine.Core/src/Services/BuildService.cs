@@ -22,7 +22,6 @@ public class BuildService
     /// </summary>
     public void Build(string projectPath, string outputPath, BuildTarget target)
     {
-        int buildTarget = (int)target;
         _vfp.SetupVfpErrorHandler();
         _vfp.OpenProject(projectPath);
 
@@ -34,7 +33,7 @@ public class BuildService
         var writtenBefore = File.GetLastWriteTimeUtc(outputPath);
         // The path reaches VFP through a variable, so quotes in it cannot alter the command.
         _vfp.SetVar("__foxOutput", outputPath);
-        _vfp.DoCmd($"_VFP.ActiveProject.Build(__foxOutput, {buildTarget}, .T., .T.)");
+        _vfp.DoCmd($"_VFP.ActiveProject.Build(__foxOutput, {(int)target}, .T., .T.)");
         _vfp.CloseProject();
         _vfp.ClearVfpErrorHandler();
 

@@ -48,8 +48,7 @@ public class TableService
             """;
 
         var (result, count) = _vfp.ExecuteScript(script);
-        var fieldsJson = ParseJsonValue(result, "[]");
-        return (count, fieldsJson);
+        return (count, ParseJsonValue(result, "[]"));
     }
 
     /// <summary>
@@ -187,8 +186,8 @@ public class TableService
 
         var setClause = string.Join(", ", fieldNames.Select(f =>
         {
-            var prefix = macroFields.Contains(f) ? "&__fv_" + f : "__fv_" + f;
-            return $"{f} WITH IIF(__fn_{f}, .NULL., {prefix})";
+            var valueExpr = macroFields.Contains(f) ? "&__fv_" + f : "__fv_" + f;
+            return $"{f} WITH IIF(__fn_{f}, .NULL., {valueExpr})";
         }));
 
         string script = $"""
@@ -234,8 +233,8 @@ public class TableService
 
         var setClause = string.Join(", ", fieldNames.Select(f =>
         {
-            var prefix = macroFields.Contains(f) ? "&__fv_" + f : "__fv_" + f;
-            return $"{f} WITH IIF(__fn_{f}, .NULL., {prefix})";
+            var valueExpr = macroFields.Contains(f) ? "&__fv_" + f : "__fv_" + f;
+            return $"{f} WITH IIF(__fn_{f}, .NULL., {valueExpr})";
         }));
 
         string script = $"""

@@ -63,7 +63,7 @@ public sealed class VfpEngineService : IVfpEngineService, IDisposable
         }
 
         // Try to get the actual VFP process PID
-        try { _pid = (int)Convert.ToInt32(_app.Eval("_VFP.ProcessID")); }
+        try { _pid = Convert.ToInt32(_app.Eval("_VFP.ProcessID")); }
         catch { }
 
         // Fallback: detect the newly started VFP process by diff
@@ -153,16 +153,16 @@ public sealed class VfpEngineService : IVfpEngineService, IDisposable
         }
 
         ClearVfpErrorHandler();
-        var outputObj = _app.Eval("gcFoxResult")?.ToString() ?? "";
+        string result = _app.Eval("gcFoxResult")?.ToString() ?? "";
         // A null count becomes 0.
-        var countObj = Convert.ToInt32(_app.Eval("gnFoxCount") ?? 0);
+        int count = Convert.ToInt32(_app.Eval("gnFoxCount") ?? 0);
 
         // Best effort: a failed RELEASE only leaves the publics in place, and ExecuteScript resets
         // them on every call.
         try { _app.DoCmd("RELEASE gcFoxResult, gnFoxCount, __foxScript"); }
         catch { }
 
-        return ((string)outputObj, (int)countObj);
+        return (result, count);
     }
 
     public void DoCmd(string command)
