@@ -187,8 +187,8 @@ public sealed class TestDiscoverer
             // methods without such a trait are dropped whenever a filter is given.
             if (!string.IsNullOrEmpty(categoryFilter) &&
                 !attrs.Traits.Any(t =>
-                    t.Item1.Equals("Category", StringComparison.OrdinalIgnoreCase) &&
-                    t.Item2.Equals(categoryFilter, StringComparison.OrdinalIgnoreCase)))
+                    t.Key.Equals("Category", StringComparison.OrdinalIgnoreCase) &&
+                    t.Value.Equals(categoryFilter, StringComparison.OrdinalIgnoreCase)))
                 continue;
 
             results.Add(new TestMethod

@@ -17,12 +17,12 @@ public sealed class ConsoleReporter
 
         writer.WriteLine();
 
-        foreach (var fileGroup in grouped)
+        foreach (var classGroup in grouped)
         {
-            WriteColor($"  {fileGroup.Key}", ConsoleColor.White, writer);
+            WriteColor($"  {classGroup.Key}", ConsoleColor.White, writer);
             writer.WriteLine();
 
-            foreach (var result in fileGroup)
+            foreach (var result in classGroup)
             {
                 switch (result.Status)
                 {
